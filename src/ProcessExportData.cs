@@ -136,7 +136,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                 // This is the path reported back in result[0]. It is replaced below when the main
                 // file is encrypted.
-                filePathName = filePath + @"\" + exportFileName;
+                filePathName = filePath + Path.DirectorySeparatorChar + exportFileName;
 
                 // File types are compared in lower case, so "XLS" and "xls" both select the
                 // 97-2003 writer.
@@ -144,7 +144,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 {
                     // Only the literal string "True" enables the header row. Any other casing or
                     // value writes no header.
-                    GenerateExcel(dsExportData.Tables[0], filePath + @"\" + exportFileName, (headerInFirstRow == "True" ? true : false));
+                    GenerateExcel(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, (headerInFirstRow == "True" ? true : false));
                     status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
 
                     if (fileInfo.IncludeSummaryInformation == "True")
@@ -154,7 +154,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // for it.
                         if (dsExportData.Tables.Count > 2 && dsExportData.Tables[2].Rows.Count > 0)
                         {
-                            GenerateExcel(dsExportData.Tables[2], filePath + @"\" + exportControlFileName, (headerInFirstRow == "True" ? true : false));
+                            GenerateExcel(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, (headerInFirstRow == "True" ? true : false));
                         }
                     }
                 }
@@ -163,7 +163,7 @@ namespace PELTANIX.VUE.ProcessEngine
                     // The split details are passed by position: [0] enable flag, [1] column name,
                     // [2] order. WriteOpenXml reads them in this order.
                     object[] dataSplitDetails = new object[] { fileInfo.IsDataSplitEnabled, fileInfo.DataSplitColumn, fileInfo.DataSplitOrder };
-                    WriteOpenXml(dsExportData.Tables[0], filePath + @"\" + exportFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
+                    WriteOpenXml(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
                     status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
 
                     if (fileInfo.IncludeSummaryInformation == "True")
@@ -173,13 +173,13 @@ namespace PELTANIX.VUE.ProcessEngine
                             // The summary workbook gets the same split details as the data
                             // workbook. The split column must therefore also exist in table 2 when
                             // splitting is enabled.
-                            WriteOpenXml(dsExportData.Tables[2], filePath + @"\" + exportControlFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
+                            WriteOpenXml(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
                         }
                     }
                 }
                 else if (fileType.ToLower() == con_FileType_XML)
                 {
-                    string fullPath = filePath + @"\" + exportFileName;
+                    string fullPath = filePath + Path.DirectorySeparatorChar + exportFileName;
                     // XML output expects the whole document as text in the first cell of the first
                     // row of table 0. An empty table throws here and the status becomes FAILURE.
                     string strSQLResultSet = dsExportData.Tables[0].Rows[0].ItemArray[0].ToString();
@@ -245,7 +245,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // StreamWriter replaces any existing file with the same name. The using
                         // block flushes and closes the file before the PGP and upload steps open
                         // it again.
-                        using (StreamWriter streamWriter = new StreamWriter(filePath + @"\" + exportFileName))
+                        using (StreamWriter streamWriter = new StreamWriter(filePath + Path.DirectorySeparatorChar + exportFileName))
                         {
                             exporter.CsvFromDatatable(dtExportData, streamWriter);
                             status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
@@ -258,7 +258,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                 // The summary file is written with the same exporter settings as
                                 // the data file: delimiter, qualifier, header flag and row
                                 // delimiter.
-                                using (StreamWriter streamWriter = new StreamWriter(filePath + @"\" + exportControlFileName))
+                                using (StreamWriter streamWriter = new StreamWriter(filePath + Path.DirectorySeparatorChar + exportControlFileName))
                                 {
                                     exporter.CsvFromDatatable(dsExportData.Tables[2], streamWriter);
                                 }
@@ -277,24 +277,24 @@ namespace PELTANIX.VUE.ProcessEngine
                 if (fileInfo.IsPGPEnable == 1)
                 {
                     string pgpPublicKeyPath = fileInfo.PGPPublicKeyFile;
-                    if (File.Exists(filePath + @"\" + exportFileName))
+                    if (File.Exists(filePath + Path.DirectorySeparatorChar + exportFileName))
                     {
                         //Remove Extension - add PGP 
                         string encryptfileName = exportFileName.Substring(0, exportFileName.LastIndexOf('.')) + ".pgp";
-                        PgpHelper.EncryptFile(filePath + @"\" + exportFileName, filePath + @"\" + encryptfileName, pgpPublicKeyPath, "");
+                        PgpHelper.EncryptFile(filePath + Path.DirectorySeparatorChar + exportFileName, filePath + Path.DirectorySeparatorChar + encryptfileName, pgpPublicKeyPath, "");
                         // From here on, exportFileName names the encrypted file, so the existence
                         // check and upload below use the .pgp file.
                         exportFileName = encryptfileName;
-                        filePathName = filePath + @"\" + exportFileName;
+                        filePathName = filePath + Path.DirectorySeparatorChar + exportFileName;
                     }
 
-                    if (File.Exists(filePath + @"\" + exportControlFileName))
+                    if (File.Exists(filePath + Path.DirectorySeparatorChar + exportControlFileName))
                     {
                         //Remove Extension - add PGP 
                         string encryptfileName = exportControlFileName.Substring(0, exportControlFileName.LastIndexOf('.')) + ".pgp";
                         // The control file is encrypted with the same public key and gets the same
                         // ".pgp" naming as the main file.
-                        PgpHelper.EncryptFile(filePath + @"\" + exportControlFileName, filePath + @"\" + encryptfileName, pgpPublicKeyPath, "");
+                        PgpHelper.EncryptFile(filePath + Path.DirectorySeparatorChar + exportControlFileName, filePath + Path.DirectorySeparatorChar + encryptfileName, pgpPublicKeyPath, "");
                         exportControlFileName = encryptfileName;
                     }
                 }
@@ -303,16 +303,16 @@ namespace PELTANIX.VUE.ProcessEngine
                 bool isSucceeded = true;
                 // Each file is uploaded only if it exists on disk. With no files, isSucceeded
                 // stays true and the status becomes Completed.
-                if (File.Exists(filePath + @"\" + exportFileName))
+                if (File.Exists(filePath + Path.DirectorySeparatorChar + exportFileName))
                 {
-                    isSucceeded = ExportToFTP(fileInfo, filePath + @"\" + exportFileName);
+                    isSucceeded = ExportToFTP(fileInfo, filePath + Path.DirectorySeparatorChar + exportFileName);
                 }
 
-                if (File.Exists(filePath + @"\" + exportControlFileName))
+                if (File.Exists(filePath + Path.DirectorySeparatorChar + exportControlFileName))
                 {
                     // This second call assigns isSucceeded again, so the final status follows the
                     // result of this call whenever a control file exists.
-                    isSucceeded = ExportToFTP(fileInfo, filePath + @"\" + exportControlFileName);
+                    isSucceeded = ExportToFTP(fileInfo, filePath + Path.DirectorySeparatorChar + exportControlFileName);
                 }
 
                 if (isSucceeded)
@@ -1618,7 +1618,8 @@ namespace PELTANIX.VUE.ProcessEngine
                                             from d in dtData.AsEnumerable()
                                             orderby d[dataSplitColumn] ascending
                                             select d;
-                                dtData = query.AsDataView().ToTable();
+                                // CopyToDataTable rather than AsDataView().ToTable(): Mono has no AsDataView.
+                                dtData = query.CopyToDataTable();
                             }
                             else if (dataSplitOrder == "1")
                             {
@@ -1626,7 +1627,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                             from d in dtData.AsEnumerable()
                                             orderby d[dataSplitColumn] descending
                                             select d;
-                                dtData = query.AsDataView().ToTable();
+                                dtData = query.CopyToDataTable();
                             }
 
                             // Grouping works only for string and Int32 split columns. Each group
@@ -2137,62 +2138,62 @@ namespace PELTANIX.VUE.ProcessEngine
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(164),
-                                        FormatCode = StringValue.FromString("MM/dd/yyyy")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("MM/dd/yyyy")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(165),
-                                        FormatCode = StringValue.FromString("MM/yyyy")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("MM/yyyy")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(166),
-                                        FormatCode = StringValue.FromString("MM/dd/yyyy hh:mm:ss AM/PM")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("MM/dd/yyyy hh:mm:ss AM/PM")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(167),
-                                        FormatCode = StringValue.FromString("$#,##0.00;($#,##0.00)")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("$#,##0.00;($#,##0.00)")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(168),
-                                        FormatCode = StringValue.FromString("$#,##0;($#,##0)")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("$#,##0;($#,##0)")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(169),
-                                        FormatCode = StringValue.FromString("$#,##0.0;($#,##0.0)")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("$#,##0.0;($#,##0.0)")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(170),
-                                        FormatCode = StringValue.FromString("$#,##0.000;($#,##0.000)")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("$#,##0.000;($#,##0.000)")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(171),
-                                        FormatCode = StringValue.FromString("MMMM dd, yyyy")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("MMMM dd, yyyy")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(172),
-                                        FormatCode = StringValue.FromString("#0.00")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("#0.00")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(173),
-                                        FormatCode = StringValue.FromString("#0.000")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("#0.000")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(174),
-                                        FormatCode = StringValue.FromString("#0.0000")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("#0.0000")
                                     },
                                     new NumberingFormat()
                                     {
                                         NumberFormatId = UInt32Value.FromUInt32(175),
-                                        FormatCode = StringValue.FromString("#0.00000")
+                                        FormatCode = DocumentFormat.OpenXml.StringValue.FromString("#0.00000")
                                     }
                                     ) { Count = 16 },
                                 new Fonts(
