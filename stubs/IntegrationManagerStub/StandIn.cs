@@ -23,6 +23,7 @@ namespace IntegrationManagerStub
         public StandIn(DataSet data, int httpPort, int databasePort, TextWriter output)
         {
             Data = data;
+            HttpPort = httpPort;
             this.output = output;
             string address = "http://127.0.0.1:" + httpPort + "/IntegrationManagerService.svc";
             BasicHttpBinding binding = new BasicHttpBinding();
@@ -31,6 +32,7 @@ namespace IntegrationManagerStub
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             host = new ServiceHost(new IntegrationManagerService(this));
+            host.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.AddServiceEndpoint(typeof(PELTANIX.VUE.IntegrationManager.Service.Contracts.IIntegrationManagerService), binding, address);
             host.Open();
             Log("Integration Manager stand-in listening at " + address);
@@ -42,6 +44,8 @@ namespace IntegrationManagerStub
         }
 
         public DataSet Data { get; private set; }
+
+        public int HttpPort { get; private set; }
 
         /// <summary>
         /// The Integration row of a job; throws when there is none.

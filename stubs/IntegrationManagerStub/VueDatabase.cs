@@ -165,13 +165,15 @@ namespace IntegrationManagerStub
         }
 
         /// <summary>
-        /// LOGINACK with the TDS version the client asked for, then DONE.
+        /// ENVCHANGE with the default collation (Latin1_General_CI_AS, which SqlClient writes into
+        /// string parameters), LOGINACK with the TDS version the client asked for, then DONE.
         /// </summary>
         private static byte[] LoginResponse(byte[] login)
         {
             MemoryStream response = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(response);
             byte[] programName = Encoding.Unicode.GetBytes("VUE stand-in");
+            writer.Write(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
             writer.Write((byte)0xAD);
             writer.Write((ushort)(1 + 4 + 1 + programName.Length + 4));
             writer.Write((byte)0x01);
