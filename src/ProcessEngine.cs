@@ -255,8 +255,9 @@ namespace PELTANIX.VUE.ProcessEngine
                                     objProcessInt.AppKey = strKey;
                                     bkWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(CompleteProcess);
                                     // The worker runs on a pool thread, so this loop does not wait
-                                    // for the import to finish.
-                                    bkWorker.RunWorkerAsync(objProcessInt);
+                                    // for the import to finish. It gets a copy: the status it
+                                    // sets must not put the job back into this pass's choice.
+                                    bkWorker.RunWorkerAsync(objProcessInt.Copy());
                                     // In Synchronous mode at most one import job is started per
                                     // pass. Asynchronous and Entity Synchronous modes keep
                                     // starting jobs for the rest of the list.
@@ -301,7 +302,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                     objProcessInt.EndPointUrl = strEnpointURL;
                                     objProcessInt.AppKey = strKey;
                                     bkWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(CompleteProcess);
-                                    bkWorker.RunWorkerAsync(objProcessInt);
+                                    bkWorker.RunWorkerAsync(objProcessInt.Copy());
                                     if (strProcessMode.ToUpper() == "SYNCHRONOUS")
                                     {
                                         break;

@@ -55,6 +55,14 @@ namespace PELTANIX.VUE.IntegrationManager.Entities
 
         [DataMember]
         public string AppKey { get; set; }
+
+        /// <summary>
+        /// A copy for a worker, so that the status it sets stays out of the pass's job list.
+        /// </summary>
+        public ProcessIntegration Copy()
+        {
+            return (ProcessIntegration)MemberwiseClone();
+        }
     }
 
     /// <summary>

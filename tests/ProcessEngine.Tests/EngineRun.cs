@@ -104,6 +104,33 @@ namespace ProcessEngine.Tests
             get { return databasePort == 0 ? (databasePort = FreePort()) : databasePort; }
         }
 
+        /// <summary>
+        /// Runs a bash command line and gives its standard output; throws when it fails.
+        /// </summary>
+        public static string Shell(string command, string input = "")
+        {
+            ProcessStartInfo start = new ProcessStartInfo("bash", "-c \"" + command.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                process.StandardInput.Write(input);
+                process.StandardInput.Close();
+                System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(command + " failed: " + error.Result);
+                }
+                return output;
+            }
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -135,6 +162,18 @@ namespace ProcessEngine.Tests
             lock (data)
             {
                 return data.Tables["Integration"].Select("UploadFileID = " + id)[0][column].ToString();
+            }
+        }
+
+        /// <summary>
+        /// The procedures the stand-in ran for a job.
+        /// </summary>
+        public string[] Procedures(int id)
+        {
+            DataSet data = standIns[0].Data;
+            lock (data)
+            {
+                return data.Tables["ProcedureRun"].Select("UploadFileID = " + id).Select(row => row["Name"].ToString()).ToArray();
             }
         }
 
