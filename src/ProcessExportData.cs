@@ -410,9 +410,9 @@ namespace PELTANIX.VUE.ProcessEngine
                 // The FTP password is stored encrypted. The key comes from the Integration Manager
                 // service, so that service must be reachable before any upload.
                 String encryptionKey = integrationService.GetVUESystemProperty("EncryptionKey");
-                // The decrypted password is written back into the shared ExportFileInformation
-                // object. Every later use of FtpPassword in this run sees the value produced by
-                // this call.
+                // The decrypted password goes into this call's own copy of the information, so the
+                // control file's call decrypts the stored cipher text again.
+                exportFileInformation = exportFileInformation.Copy();
                 exportFileInformation.FtpPassword = SecurityHelper.Decrypt(exportFileInformation.FtpPassword, encryptionKey);
 
                 bool isSucceeded = true;

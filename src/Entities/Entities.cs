@@ -143,5 +143,10 @@ namespace PELTANIX.VUE.IntegrationManager.Entities
 
         [DataMember]
         public string EndPointUrl { get; set; }
+
+        public ExportFileInformation Copy()
+        {
+            return (ExportFileInformation)MemberwiseClone();
+        }
     }
 }
