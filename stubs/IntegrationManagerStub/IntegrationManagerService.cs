@@ -148,7 +148,9 @@ namespace IntegrationManagerStub
                 exportData.Tables.Add(new DataTable("Table1"));
                 if (Text(export, "SummaryTable").Length > 0)
                 {
-                    exportData.Tables.Add(standIn.Data.Tables[Text(export, "SummaryTable")].Copy());
+                    DataTable summary = standIn.Data.Tables[Text(export, "SummaryTable")].Copy();
+                    summary.TableName = "Summary";
+                    exportData.Tables.Add(summary);
                 }
                 return new ExportFileInformation
                 {
