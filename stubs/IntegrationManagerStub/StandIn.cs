@@ -32,6 +32,7 @@ namespace IntegrationManagerStub
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             host = new ServiceHost(new IntegrationManagerService(this));
+            // Mono sends a FaultException's own message only with exception details turned on.
             host.Description.Behaviors.Find<System.ServiceModel.Description.ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.AddServiceEndpoint(typeof(PELTANIX.VUE.IntegrationManager.Service.Contracts.IIntegrationManagerService), binding, address);
             host.Open();

@@ -23,6 +23,7 @@ namespace ProcessEngine.Tests
         private readonly List<StandIn> standIns = new List<StandIn>();
         private readonly List<StringWriter> outputs = new List<StringWriter>();
         private readonly StringBuilder engineOutput = new StringBuilder();
+        private readonly int databasePort = FreePort();
         private Process engine;
 
         public EngineRun()
@@ -61,9 +62,9 @@ namespace ProcessEngine.Tests
             return data;
         }
 
-        public static void AddJob(DataSet data, int id, string type, string status, string targetEntity = "", string uploadFile = "", string preProc = "", string postProc = "")
+        public static void AddJob(DataSet data, int id, string type, string status, string targetEntity = "", string uploadFile = "")
         {
-            data.Tables["Integration"].Rows.Add(id, id + 100, type, status, targetEntity, preProc, postProc, uploadFile);
+            data.Tables["Integration"].Rows.Add(id, id + 100, type, status, targetEntity, "", "", uploadFile);
         }
 
         public static void AddExport(DataSet data, int id, string outputDir, string name, string fileType, params string[] settings)
@@ -90,18 +91,11 @@ namespace ProcessEngine.Tests
         public StandIn AddStandIn(DataSet data)
         {
             StringWriter output = new StringWriter();
-            StandIn standIn = new StandIn(data, FreePort(), standIns.Count == 0 ? DatabasePort : 0, output);
+            StandIn standIn = new StandIn(data, FreePort(), standIns.Count == 0 ? databasePort : 0, output);
             standIns.Add(standIn);
             outputs.Add(output);
             Settings["DefaultEndpointURL" + standIns.Count] = "http://127.0.0.1:" + standIn.HttpPort + "/";
             return standIn;
-        }
-
-        private int databasePort = 0;
-
-        private int DatabasePort
-        {
-            get { return databasePort == 0 ? (databasePort = FreePort()) : databasePort; }
         }
 
         /// <summary>
@@ -151,14 +145,14 @@ namespace ProcessEngine.Tests
             }
         }
 
-        public string Status(int id, int standIn = 0)
+        public string Status(int id)
         {
-            return Field(id, "Status", standIn);
+            return Field(id, "Status");
         }
 
-        public string Field(int id, string column, int standIn = 0)
+        public string Field(int id, string column)
         {
-            DataSet data = standIns[standIn].Data;
+            DataSet data = standIns[0].Data;
             lock (data)
             {
                 return data.Tables["Integration"].Select("UploadFileID = " + id)[0][column].ToString();
@@ -262,7 +256,7 @@ namespace ProcessEngine.Tests
                 add.SetAttribute("value", setting.Value);
             }
             ((XmlElement)config.SelectSingleNode("configuration/connectionStrings/add[@name='VUE']"))
-                .SetAttribute("connectionString", "Data Source=127.0.0.1," + DatabasePort + ";Initial Catalog=VUE;User ID=vue;Password=vue");
+                .SetAttribute("connectionString", "Data Source=127.0.0.1," + databasePort + ";Initial Catalog=VUE;User ID=vue;Password=vue");
             config.Save(Path.Combine(Dir, "ProcessEngine.exe.config"));
         }
 
