@@ -74,7 +74,8 @@ namespace PELTANIX.VUE.IntegrationManager.FTP
         }
 
         /// <summary>
-        /// Says QUIT and closes the connection. Calling it again does nothing.
+        /// Says QUIT and closes the connection. Calling it again does nothing, and a connection
+        /// the server has already closed is closed without an error.
         /// </summary>
         public void close()
         {
@@ -85,6 +86,9 @@ namespace PELTANIX.VUE.IntegrationManager.FTP
             try
             {
                 sendCommand("QUIT", 221);
+            }
+            catch (IOException)
+            {
             }
             finally
             {
