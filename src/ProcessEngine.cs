@@ -258,6 +258,9 @@ namespace PELTANIX.VUE.ProcessEngine
                                     // for the import to finish. It gets a copy: the status it
                                     // sets must not put the job back into this pass's choice.
                                     bkWorker.RunWorkerAsync(objProcessInt.Copy());
+                                    // The job is the worker's now: a later fault in this pass
+                                    // must not fail it in the database.
+                                    objProcessInt = null;
                                     // In Synchronous mode at most one import job is started per
                                     // pass. Asynchronous and Entity Synchronous modes keep
                                     // starting jobs for the rest of the list.
@@ -303,6 +306,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                     objProcessInt.AppKey = strKey;
                                     bkWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(CompleteProcess);
                                     bkWorker.RunWorkerAsync(objProcessInt.Copy());
+                                    objProcessInt = null;
                                     if (strProcessMode.ToUpper() == "SYNCHRONOUS")
                                     {
                                         break;
@@ -512,7 +516,7 @@ namespace PELTANIX.VUE.ProcessEngine
                     {
                         objProcessInt.FileName = strRes[0].ToString().Trim();
                         objProcessInt.Status = strRes[1].ToString();
-                        objProcessInt.ExceptionMessage = strRes[2].ToString();
+                        objProcessInt.ExceptionMessage = strRes.Length > 2 ? strRes[2].ToString() : string.Empty;
                     }
                     else
                     {
@@ -734,8 +738,8 @@ namespace PELTANIX.VUE.ProcessEngine
         }
 
         /// <summary>
-        /// Sends the status mail for each endpoint that has in-process jobs. It goes over every
-        /// configured endpoint, not only the one passed in.
+        /// Sends the status mail for the endpoint passed in when it has in-process jobs. The callers
+        /// call it once for each configured endpoint.
         /// </summary>
         private void GetInProcessJobDetails(string strEnpointURL = "", string strKey = "")
         {
@@ -746,7 +750,7 @@ namespace PELTANIX.VUE.ProcessEngine
                     List<string> _lstEndpointURL = new List<string>();
                     foreach (var key in ConfigurationManager.AppSettings.AllKeys)
                     {
-                        if (key.Contains("DefaultEndpointURL"))
+                        if (key.Contains("DefaultEndpointURL") && ConfigurationManager.AppSettings[key].ToString() == strEnpointURL)
                         {
                             _lstEndpointURL.Add(ConfigurationManager.AppSettings[key].ToString());
                         }
@@ -861,7 +865,7 @@ namespace PELTANIX.VUE.ProcessEngine
             catch (Exception ex)
             {
                 LogActivity("ERROR : CreateDynamicProxy " + ex.Message.ToString(), strKey);
-                LogActivity("ERROR : CreateDynamicProxy " + ex.InnerException.ToString(), strKey);
+                LogActivity("ERROR : CreateDynamicProxy " + ex.InnerException, strKey);
                 // Rethrown so the caller's catch records the failure against the job or pass.
                 throw ex;
             }
@@ -879,9 +883,7 @@ namespace PELTANIX.VUE.ProcessEngine
             {
                 if (strEnpointURL == "")
                     strEnpointURL = "DefaultEndpointURL";
-                // Month and day are not zero-padded, so month 1, day 12 and month 11, day 2 give
-                // the same file name.
-                string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
+                string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00");
                 string logFilename = string.Empty;
 
 
@@ -963,7 +965,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 }
                 if (logFilename.ToUpper() == "DATABASE/APPLICATION" || logFilename.ToUpper() == "APPLICATION")
                 {
-                    string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
+                    string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00");
                     string logFilePath = string.Empty;
                     string logPath = ConfigurationManager.AppSettings["IMLogFilesSharedPath"].ToString();
                     logFilePath = logPath + "\\IM_Detail_ProcessEngine_" + todaysDate + ".log";

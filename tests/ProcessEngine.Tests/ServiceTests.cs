@@ -96,7 +96,7 @@ namespace ProcessEngine.Tests
         }
 
         [Fact]
-        public void AJobInProcessHoldsBackSynchronousImportsAndIsMailed()
+        public void AJobInProcessHoldsBackSynchronousImportsAndIsMailedOncePerPass()
         {
             using (EngineRun run = new EngineRun())
             {
@@ -104,10 +104,35 @@ namespace ProcessEngine.Tests
                 EngineRun.AddJob(data, 1, "I", "In Process", "Orders", "/nonexistent.csv");
                 EngineRun.AddJob(data, 2, "I", "Not Processed", "Orders", "/nonexistent.csv");
                 run.AddStandIn(data);
+                run.AddStandIn(EngineRun.NewData());
                 run.Start();
-                run.WaitFor(() => run.Output().Contains("MAIL job 1 (I) is In Process"), "the status mail");
+                // The second endpoint's pass ends by asking for its In Process jobs, after every
+                // mail of the first endpoint.
+                const string exports = "CALL GetNotProcessedIntegrations(\"E\")";
+                run.WaitFor(() => run.Output(1).Contains(exports)
+                    && run.Output(1).Substring(run.Output(1).IndexOf(exports)).Contains("CALL GetInProcessJobDetails()"), "the second endpoint's pass");
+                Assert.Equal(1, Count(run.Output(), "MAIL job 1 (I) is In Process"));
                 Assert.DoesNotContain("ImportFile", run.Output());
                 Assert.Equal("Not Processed", run.Status(2));
+            }
+        }
+
+        [Fact]
+        public void AFaultLaterInThePassLeavesAStartedImportToItsWorker()
+        {
+            using (EngineRun run = new EngineRun())
+            {
+                string upload = Path.Combine(run.Dir, "upload.csv");
+                File.WriteAllText(upload, "a");
+                var data = EngineRun.NewData();
+                EngineRun.AddJob(data, 1, "I", "Not Processed", "Orders", upload);
+                // An export job without an IntegrationID: the stand-in faults when asked for exports.
+                data.Tables["Integration"].Rows.Add(2, null, "E", "Not Processed");
+                run.AddStandIn(data);
+                run.Start();
+                run.WaitForJobs(1);
+                Assert.Equal("COMPLETED", run.Status(1));
+                Assert.DoesNotContain("USP_IM_FailIntegration", run.Output());
             }
         }
 
