@@ -136,13 +136,12 @@ namespace PELTANIX.VUE.ProcessEngine
                 // unless the setting below adds it.
                 if (rowCount != InputTable.Rows.Count - 1) CSVWriter.Write(RowDelimiter);
             }
-            // Convert.ToString of a missing key gives null, and ToUpper on null throws. The key
-            // therefore has to exist in the configuration. The comparison ignores case, so "yes"
-            // and "Yes" also match.
+            // A missing key reads as null and appends nothing. The comparison ignores case, so
+            // "yes" and "Yes" also match.
             var _createRowDelimiter = Convert.ToString(ConfigurationManager.AppSettings["CreateRowDelimiter"]);
             // Only "YES" appends a row break after the final row, making it terminated the way the
             // header is.
-            if (_createRowDelimiter.ToUpper() == "YES" && iscolumnDataAvalible)
+            if (_createRowDelimiter != null && _createRowDelimiter.ToUpper() == "YES" && iscolumnDataAvalible)
             {
                 CSVWriter.Write(RowDelimiter);
             }

@@ -171,9 +171,9 @@ namespace PELTANIX.VUE.ProcessEngine
                         if (dsExportData.Tables.Count > 2 && dsExportData.Tables[2].Rows.Count > 0)
                         {
                             // The summary workbook gets the same split details as the data
-                            // workbook. The split column must therefore also exist in table 2 when
-                            // splitting is enabled.
-                            WriteOpenXml(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
+                            // workbook when table 2 has the split column, and no split otherwise.
+                            WriteOpenXml(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True" ? true : false,
+                                dsExportData.Tables[2].Columns.Contains(fileInfo.DataSplitColumn) ? dataSplitDetails : new object[] { false, fileInfo.DataSplitColumn, fileInfo.DataSplitOrder });
                         }
                     }
                 }
@@ -310,13 +310,14 @@ namespace PELTANIX.VUE.ProcessEngine
 
                 if (File.Exists(filePath + Path.DirectorySeparatorChar + exportControlFileName))
                 {
-                    // This second call assigns isSucceeded again, so the final status follows the
-                    // result of this call whenever a control file exists.
-                    isSucceeded = ExportToFTP(fileInfo, filePath + Path.DirectorySeparatorChar + exportControlFileName);
+                    // The control file is uploaded even when the main file failed, and the final
+                    // status is Completed only when both uploads succeeded.
+                    isSucceeded = ExportToFTP(fileInfo, filePath + Path.DirectorySeparatorChar + exportControlFileName) && isSucceeded;
                 }
 
+                // A FAILURE from an unknown file format stays FAILURE.
                 if (isSucceeded)
-                    status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
+                    status = status == "FAILURE" ? status : StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
                 else
                     status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.FTPFailure).ToUpper();
 
@@ -797,11 +798,12 @@ namespace PELTANIX.VUE.ProcessEngine
                     }
                     catch (Exception ex)
                     {
-                        // Errors on the OLE DB path are logged only. GenerateExcel still returns
-                        // normally and the caller reports Completed.
+                        // Errors on the OLE DB path are logged and passed on, so the caller reports
+                        // FAILURE.
                         ProcessEngine.LogActivity("ERROR : GenerateExcel " + ex.StackTrace, "");
                         ProcessEngine.LogActivity("ERROR : GenerateExcel " + ex.InnerException, "");
                         ProcessEngine.LogActivity("ERROR : GenerateExcel " + ex.Message, "");
+                        throw;
                     }
                 }
                 else
@@ -1069,8 +1071,8 @@ namespace PELTANIX.VUE.ProcessEngine
                                 // iRecordCount is the exclusive end row of this page. For example,
                                 // 150000 rows with limit 65535: page 1 gives 65535, page 2 gives
                                 // 131070, and page 3 gives 131070 + 150000 % 65535 = 131070 +
-                                // 18930 = 150000.
-                                iRecordCount = (dst.Rows.Count - iRecordCount) > iMaxExcelSize ? iMaxExcelSize * (i + 1) : iRecordCount + dst.Rows.Count % iMaxExcelSize;
+                                // 18930 = 150000. A last page that is full also ends at the limit.
+                                iRecordCount = (dst.Rows.Count - iRecordCount) >= iMaxExcelSize ? iMaxExcelSize * (i + 1) : iRecordCount + dst.Rows.Count % iMaxExcelSize;
 
                                 // Create buffer
                                 buffer = new object[iRecordCount, dataTable.Columns.Count];
@@ -1172,9 +1174,9 @@ namespace PELTANIX.VUE.ProcessEngine
 
                                 // Set rows to rows to Height
                                 rngSetValues = new object[1];
-                                // This applies row height from row 2 to the page's end row. On
-                                // later pages the end row is larger than the rows written.
-                                rngSetValues[0] = "2:" + iRecordCount.ToString();
+                                // This applies row height from row 2 to the last row written on
+                                // this sheet.
+                                rngSetValues[0] = "2:" + (icellCount + 1).ToString();
                                 objXlsOutput_Worksheet_Rows_Late = objApp_Worksheet_Late.GetType().InvokeMember("Rows", BindingFlags.GetProperty, null, objApp_Worksheet_Late, rngSetValues);
                                 rngSetValues = new object[1];
                                 rngSetValues[0] = 17.25;
@@ -1309,7 +1311,9 @@ namespace PELTANIX.VUE.ProcessEngine
                     catch (Exception ex)
                     {
                         // Excel is told to quit even on failure, so no hidden instance is left
-                        // running. The error is logged only when objApp exists.
+                        // running. The error is logged and passed on, so the caller reports FAILURE.
+                        ProcessEngine.LogActivity("ERROR :GenerateExcel: " + ex.InnerException, "");
+                        ProcessEngine.LogActivity("ERROR :GenerateExcel: " + ex.Message, "");
                         if (objApp != null)
                         {
                             object[] objParam9;
@@ -1317,10 +1321,8 @@ namespace PELTANIX.VUE.ProcessEngine
                             objParam9[0] = false;
                             objApp.GetType().InvokeMember("DisplayAlerts", BindingFlags.SetProperty, null, objApp, objParam9);
                             objApp.GetType().InvokeMember("Quit", BindingFlags.InvokeMethod, null, objApp, null);
-                            ProcessEngine.LogActivity("ERROR :GenerateExcel: " + ex.InnerException, "");
-                            ProcessEngine.LogActivity("ERROR :GenerateExcel: " + ex.Message, "");
                         }
-                        return string.Empty;
+                        throw;
                     }
                     finally
                     {
@@ -1630,8 +1632,8 @@ namespace PELTANIX.VUE.ProcessEngine
                                 dtData = query.CopyToDataTable();
                             }
 
-                            // Grouping works only for string and Int32 split columns. Each group
-                            // becomes one DataTable and, below, one sheet.
+                            // Each group of equal split values becomes one DataTable and, below,
+                            // one sheet.
                             if (dtData.Columns[dataSplitColumn].DataType == typeof(string))
                             {
                                     sortedDataTables = (
@@ -1651,6 +1653,15 @@ namespace PELTANIX.VUE.ProcessEngine
                                             (
                                                 dataSplitColumn
                                             )
+                                            into g
+                                            select g.CopyToDataTable()
+                                    ).ToList();
+                            }
+                            else
+                            {
+                                sortedDataTables = (
+                                        from d in dtData.AsEnumerable()
+                                            group d by d[dataSplitColumn]
                                             into g
                                             select g.CopyToDataTable()
                                     ).ToList();

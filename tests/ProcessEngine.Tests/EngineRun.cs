@@ -247,6 +247,12 @@ namespace ProcessEngine.Tests
             foreach (KeyValuePair<string, string> setting in Settings)
             {
                 XmlElement add = (XmlElement)appSettings.SelectSingleNode("add[@key='" + setting.Key + "']");
+                if (setting.Value == null)
+                {
+                    // A null value leaves the setting out.
+                    if (add != null) appSettings.RemoveChild(add);
+                    continue;
+                }
                 if (add == null)
                 {
                     add = config.CreateElement("add");

@@ -36,8 +36,12 @@ namespace ProcessEngine.Tests
             AddText(data, 14, "Delimited", "Semicolon", "SemiColon {;}", "False", "");
             AddText(data, 15, "Delimited", "Comma", "Tab {t}", "False", "");
             AddText(data, 16, "Fixed Width", "Comma", "{CR}{LF}", "True", "");
+            AddText(data, 17, "CSV", "Comma", "{CR}{LF}", "True", "");
             EngineRun.AddExport(data, 20, Out, "Split.xlsx", "xlsx", "HeaderInFirstRow", "True", "IsDataSplitEnabled", "True", "DataSplitColumn", "Region", "DataSplitOrder", "1");
             EngineRun.AddExport(data, 21, Out, "Plain.xlsx", "xlsx", "HeaderInFirstRow", "True", "IsDataSplitEnabled", "False");
+            EngineRun.AddExport(data, 22, Out, "DateSplit.xlsx", "xlsx", "HeaderInFirstRow", "True", "IsDataSplitEnabled", "True", "DataSplitColumn", "OrderDate", "DataSplitOrder", "0");
+            EngineRun.AddExport(data, 23, Out, "SplitSummary.xlsx", "xlsx", "HeaderInFirstRow", "True", "IsDataSplitEnabled", "True", "DataSplitColumn", "Region", "DataSplitOrder", "0",
+                "IncludeSummaryInformation", "True", "SummaryTable", "OrdersSummary");
             EngineRun.AddExport(data, 30, Out, "Orders.xml", "xml", "DataTable", "XmlDoc");
             EngineRun.AddExport(data, 40, Out, "OrdersTable", "Database Table");
             EngineRun.AddExport(data, 50, Out, "Summary.csv", "csv", "FileFormat", "Delimited", "ColumnDelimiter", "Comma", "RowDelimiter", "{LF}",
@@ -58,7 +62,7 @@ namespace ProcessEngine.Tests
 
             Run.AddStandIn(data);
             Run.Start();
-            Run.WaitForJobs(10, 11, 12, 13, 14, 15, 16, 20, 21, 30, 40, 50, 60, 70);
+            Run.WaitForJobs(10, 11, 12, 13, 14, 15, 16, 17, 20, 21, 22, 23, 30, 40, 50, 60, 70);
         }
 
         public EngineRun Run { get; private set; }
@@ -109,6 +113,13 @@ namespace ProcessEngine.Tests
         }
 
         [Fact]
+        public void AnUnknownFileFormatEndsInFailureWithoutAFile()
+        {
+            Assert.Equal("FAILURE", export.Run.Status(17));
+            Assert.False(File.Exists(Path.Combine(export.Out, "Text17.txt")));
+        }
+
+        [Fact]
         public void XlsxSplitsIntoOneStyledSheetPerValueInTheChosenOrder()
         {
             Assert.Equal("COMPLETED", export.Run.Status(20));
@@ -145,6 +156,46 @@ namespace ProcessEngine.Tests
                 Sheet sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single();
                 Assert.Equal("DataSheet1", sheet.Name.Value);
                 Assert.Equal(4, ((WorksheetPart)document.WorkbookPart.GetPartById(sheet.Id)).Worksheet.Descendants<Row>().Count());
+            }
+        }
+
+        [Fact]
+        public void XlsxSplitsOnADateColumnIntoOneSheetPerDate()
+        {
+            Assert.Equal("COMPLETED", export.Run.Status(22));
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(Path.Combine(export.Out, "DateSplit.xlsx"), false))
+            {
+                Assert.Equal(3, document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Count());
+            }
+        }
+
+        [Fact]
+        public void XlsxSummaryWithoutTheSplitColumnIsWrittenUnsplit()
+        {
+            Assert.Equal("COMPLETED", export.Run.Status(23));
+            string control = Directory.GetFiles(export.Out, "SplitSummary.xlsx_CTL_*.xlsx").Single();
+            using (SpreadsheetDocument document = SpreadsheetDocument.Open(control, false))
+            {
+                Assert.Equal("DataSheet1", document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().Single().Name.Value);
+            }
+        }
+
+        [Theory]
+        [InlineData("NO")]
+        [InlineData("YES")]
+        public void XlsThatCannotBeWrittenEndsInFailure(string excelInstalled)
+        {
+            // Under Mono neither the OLE DB provider nor Excel automation can write the file.
+            using (EngineRun run = new EngineRun())
+            {
+                DataSet data = EngineRun.NewData();
+                data.Tables["Setting"].Select("Name = 'IsMSExcelInstalled'")[0]["Value"] = excelInstalled;
+                EngineRun.AddExport(data, 1, run.Dir, "Orders.xls", "xls", "HeaderInFirstRow", "True");
+                run.AddStandIn(data);
+                run.Start();
+                run.WaitForJobs(1);
+                Assert.Equal("FAILURE", run.Status(1));
+                Assert.Matches("ERROR : ?GenerateExcel", run.Log());
             }
         }
 
@@ -198,8 +249,10 @@ namespace ProcessEngine.Tests
             Assert.True(details >= 0 && details < post && post < saved, output);
         }
 
-        [Fact]
-        public void CreateRowDelimiterYesEndsTheLastRow()
+        [Theory]
+        [InlineData("YES", "3,505.75\n")]
+        [InlineData(null, "3,505.75")]
+        public void CreateRowDelimiterYesEndsTheLastRowAndAMissingSettingDoesNot(string createRowDelimiter, string expected)
         {
             using (EngineRun run = new EngineRun())
             {
@@ -207,10 +260,11 @@ namespace ProcessEngine.Tests
                 EngineRun.AddExport(data, 1, run.Dir, "Rows.csv", "csv", "FileFormat", "Delimited", "ColumnDelimiter", "Comma", "RowDelimiter", "{LF}",
                     "DataTable", "OrdersSummary");
                 run.AddStandIn(data);
-                run.Settings["CreateRowDelimiter"] = "YES";
+                run.Settings["CreateRowDelimiter"] = createRowDelimiter;
                 run.Start();
                 run.WaitForJobs(1);
-                Assert.Equal("3,505.75\n", File.ReadAllText(Path.Combine(run.Dir, "Rows.csv")));
+                Assert.Equal("COMPLETED", run.Status(1));
+                Assert.Equal(expected, File.ReadAllText(Path.Combine(run.Dir, "Rows.csv")));
             }
         }
     }

@@ -44,6 +44,8 @@ namespace ProcessEngine.Tests
             File.WriteAllText(sshdConfig, "Port " + sshPort + "\nListenAddress 127.0.0.1\nHostKey " + hostKey + "\nPasswordAuthentication yes\nUsePAM no\n"
                 + "PidFile " + Path.Combine(Run.Dir, "sshd.pid") + "\nSubsystem sftp internal-sftp\n");
             StartServer("/usr/sbin/sshd", "-D -f " + sshdConfig, sshPort);
+            // The main file's name is taken by a folder on the server, so only the control file arrives.
+            Directory.CreateDirectory(Path.Combine(FtpRoot, "Up88.csv"));
 
             DataSet data = EngineRun.NewData();
             data.Tables["Setting"].Select("Name = 'EncryptionKey'")[0]["Value"] = "VUE test key";
@@ -55,9 +57,10 @@ namespace ProcessEngine.Tests
             AddUpload(data, 84, local, "SecureFTP", "", sshPort, SshUser, sftpPassword, SftpFolder);
             AddUpload(data, 85, local, "SecureFTP", "", sshPort, SshUser, Encrypt("wrong", "VUE test key"), SftpFolder);
             AddUpload(data, 86, local, "Server", "", ftpPort, "pe", ftpPassword, "");
+            AddUpload(data, 88, local, "FTP", "", ftpPort, "pe", ftpPassword, "", "IncludeSummaryInformation", "True", "SummaryTable", "OrdersSummary");
             Run.AddStandIn(data);
             Run.Start();
-            Run.WaitForJobs(80, 81, 82, 83, 84, 85, 86);
+            Run.WaitForJobs(80, 81, 82, 83, 84, 85, 86, 88);
         }
 
         public EngineRun Run { get; private set; }
@@ -139,6 +142,13 @@ namespace ProcessEngine.Tests
         {
             Assert.Equal("FTPFAILURE", upload.Run.Status(82));
             Assert.False(File.Exists(Path.Combine(upload.FtpRoot, "Up82.csv")));
+        }
+
+        [Fact]
+        public void AFailedMainFileUploadEndsInFtpFailureThoughTheControlFileArrived()
+        {
+            Assert.Equal("FTPFAILURE", upload.Run.Status(88));
+            Assert.Single(Directory.GetFiles(upload.FtpRoot, "Up88.csv_CTL_*.csv"));
         }
 
         [Fact]
