@@ -58,6 +58,11 @@ namespace PELTANIX.VUE.ProcessEngine
         private const string con_SchemaFileName = "Schema.ini";
 
         /// <summary>
+        /// Serialises the workers' reads and writes of the SFTP known hosts file.
+        /// </summary>
+        private static object KnownHostsLocker = new object();
+
+        /// <summary>
         /// Main entry point for Processing the Extracted Data. 
         /// </summary>
         /// <param name="exportFileInformation"></param>
@@ -489,6 +494,11 @@ namespace PELTANIX.VUE.ProcessEngine
                         client = new Renci.SshNet.SftpClient(new Renci.SshNet.PasswordConnectionInfo(exportFileInformation.FtpServerAddress.Trim(), exportFileInformation.FtpUserID.Trim(), exportFileInformation.FtpPassword.Trim()));
                     }
 
+                    // The server's host key is checked against the SFTPKnownHostsFile setting's
+                    // file before the password is sent.
+                    string knownHost = exportFileInformation.PortNo > 0 && exportFileInformation.PortNo != 22 ? "[" + exportFileInformation.FtpServerAddress.Trim() + "]:" + exportFileInformation.PortNo : exportFileInformation.FtpServerAddress.Trim();
+                    client.HostKeyReceived += (sender, e) => e.CanTrust = IsKnownHostKey(knownHost, e.HostKeyName + " " + Convert.ToBase64String(e.HostKey));
+
                     try
                     {
                         client.Connect();
@@ -539,6 +549,29 @@ namespace PELTANIX.VUE.ProcessEngine
             catch (Exception ex)
             {
                 throw ex;
+            }
+        }
+
+        /// <summary>
+        /// True when the SFTPKnownHostsFile setting's file (OpenSSH known_hosts lines: host, key
+        /// type, Base64 key) lists this key for the host. A host it does not list yet is added with
+        /// the key it shows first; a host listed with other keys is refused.
+        /// </summary>
+        private static bool IsKnownHostKey(string host, string key)
+        {
+            string knownHostsFile = ConfigurationManager.AppSettings["SFTPKnownHostsFile"];
+            lock (KnownHostsLocker)
+            {
+                string[] hostKeys = (from line in (File.Exists(knownHostsFile) ? File.ReadAllLines(knownHostsFile) : new string[0])
+                                     let fields = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                                     where fields.Length > 2 && fields[0].Split(',').Contains(host)
+                                     select fields[1] + " " + fields[2]).ToArray();
+                if (hostKeys.Length == 0)
+                {
+                    File.AppendAllText(knownHostsFile, host + " " + key + Environment.NewLine);
+                    return true;
+                }
+                return hostKeys.Contains(key);
             }
         }
 

@@ -29,7 +29,9 @@ namespace ProcessEngine.Tests
             Directory.CreateDirectory(Path.Combine(FtpRoot, "inbox"));
             Directory.CreateDirectory(FtpsRoot);
 
-            int ftpPort = EngineRun.FreePort(), ftpsPort = EngineRun.FreePort(), sshPort = EngineRun.FreePort();
+            int ftpPort = EngineRun.FreePort(), ftpsPort = EngineRun.FreePort();
+            int otherSshPort = EngineRun.FreePort();
+            SshPort = EngineRun.FreePort();
             string cert = Path.Combine(Run.Dir, "cert.pem");
             EngineRun.Shell("openssl req -x509 -nodes -newkey rsa:2048 -days 1 -subj /CN=127.0.0.1 -keyout " + cert + " -out " + cert);
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ftpserver.py");
@@ -41,9 +43,14 @@ namespace ProcessEngine.Tests
                 + " && (id " + SshUser + " >/dev/null 2>&1 || useradd -m " + SshUser + ") && echo '" + SshUser + ":Sftp-Pass1' | chpasswd"
                 + " && mkdir -p ~" + SshUser + "/" + SftpFolder + " && chown " + SshUser + " ~" + SshUser + "/" + SftpFolder);
             string sshdConfig = Path.Combine(Run.Dir, "sshd_config");
-            File.WriteAllText(sshdConfig, "Port " + sshPort + "\nListenAddress 127.0.0.1\nHostKey " + hostKey + "\nPasswordAuthentication yes\nUsePAM no\n"
+            File.WriteAllText(sshdConfig, "Port " + SshPort + "\nPort " + otherSshPort + "\nListenAddress 127.0.0.1\nHostKey " + hostKey + "\nPasswordAuthentication yes\nUsePAM no\n"
                 + "PidFile " + Path.Combine(Run.Dir, "sshd.pid") + "\nSubsystem sftp internal-sftp\n");
-            StartServer("/usr/sbin/sshd", "-D -f " + sshdConfig, sshPort);
+            StartServer("/usr/sbin/sshd", "-D -f " + sshdConfig, SshPort);
+            // The known hosts file lists another key for the server's second port.
+            HostKey = string.Join(" ", File.ReadAllText(hostKey + ".pub").Split(' ').Take(2));
+            EngineRun.Shell("ssh-keygen -q -t ed25519 -N '' -f " + hostKey + ".other");
+            File.WriteAllText(Path.Combine(Run.Dir, "known_hosts"), "[127.0.0.1]:" + otherSshPort + " "
+                + string.Join(" ", File.ReadAllText(hostKey + ".other.pub").Split(' ').Take(2)) + "\n");
             // The main file's name is taken by a folder on the server, so only the control file arrives.
             Directory.CreateDirectory(Path.Combine(FtpRoot, "Up88.csv"));
 
@@ -54,13 +61,14 @@ namespace ProcessEngine.Tests
             AddUpload(data, 81, local, "FTP", "", ftpPort, "pe", ftpPassword, "inbox");
             AddUpload(data, 82, local, "FTP", "", ftpPort, "pe", Encrypt("wrong", "VUE test key"), "");
             AddUpload(data, 83, local, "FTP", "Explicit FTP over TLS", ftpsPort, "pe", ftpPassword, "");
-            AddUpload(data, 84, local, "SecureFTP", "", sshPort, SshUser, sftpPassword, SftpFolder);
-            AddUpload(data, 85, local, "SecureFTP", "", sshPort, SshUser, Encrypt("wrong", "VUE test key"), SftpFolder);
+            AddUpload(data, 84, local, "SecureFTP", "", SshPort, SshUser, sftpPassword, SftpFolder);
+            AddUpload(data, 85, local, "SecureFTP", "", SshPort, SshUser, Encrypt("wrong", "VUE test key"), SftpFolder);
             AddUpload(data, 86, local, "Server", "", ftpPort, "pe", ftpPassword, "");
+            AddUpload(data, 87, local, "SecureFTP", "", otherSshPort, SshUser, sftpPassword, SftpFolder);
             AddUpload(data, 88, local, "FTP", "", ftpPort, "pe", ftpPassword, "", "IncludeSummaryInformation", "True", "SummaryTable", "OrdersSummary");
             Run.AddStandIn(data);
             Run.Start();
-            Run.WaitForJobs(80, 81, 82, 83, 84, 85, 86, 88);
+            Run.WaitForJobs(80, 81, 82, 83, 84, 85, 86, 87, 88);
         }
 
         public EngineRun Run { get; private set; }
@@ -70,6 +78,10 @@ namespace ProcessEngine.Tests
         public string FtpsRoot { get; private set; }
 
         public string SftpFolder { get; private set; }
+
+        public int SshPort { get; private set; }
+
+        public string HostKey { get; private set; }
 
         /// <summary>
         /// The cipher text SecurityHelper.Decrypt takes, made with openssl: the IV, then
@@ -165,6 +177,14 @@ namespace ProcessEngine.Tests
             Assert.Equal("COMPLETED", upload.Run.Status(84));
             Assert.Equal("3,505.75", EngineRun.Shell("cat ~" + UploadRun.SshUser + "/" + upload.SftpFolder + "/Up84.csv"));
             Assert.Equal("FTPFAILURE", upload.Run.Status(85));
+        }
+
+        [Fact]
+        public void SftpRecordsANewHostKeyAndRefusesAHostWithAnotherKey()
+        {
+            Assert.Contains("[127.0.0.1]:" + upload.SshPort + " " + upload.HostKey + "\n", File.ReadAllText(Path.Combine(upload.Run.Dir, "known_hosts")));
+            Assert.Equal("FTPFAILURE", upload.Run.Status(87));
+            Assert.DoesNotContain("Up87.csv", EngineRun.Shell("ls ~" + UploadRun.SshUser + "/" + upload.SftpFolder));
         }
 
         [Fact]
