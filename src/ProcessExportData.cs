@@ -63,6 +63,12 @@ namespace PELTANIX.VUE.ProcessEngine
         private static object KnownHostsLocker = new object();
 
         /// <summary>
+        /// Serialises the workers' text measuring: GDI+ under Mono (libgdiplus) crashes the process
+        /// when two threads measure at once.
+        /// </summary>
+        private static object MeasureTextLocker = new object();
+
+        /// <summary>
         /// Main entry point for Processing the Extracted Data. 
         /// </summary>
         /// <param name="exportFileInformation"></param>
@@ -2018,8 +2024,12 @@ namespace PELTANIX.VUE.ProcessEngine
 
                 //Set Auto Fit for sheets
                 double maxWidth = 0;
-                System.Drawing.Font stringFont = new System.Drawing.Font("Segoe UI", 8.5f);
-                System.Drawing.Size sz = System.Windows.Forms.TextRenderer.MeasureText("0", stringFont);
+                System.Drawing.Size sz;
+                lock (MeasureTextLocker)
+                {
+                    System.Drawing.Font stringFont = new System.Drawing.Font("Segoe UI", 8.5f);
+                    sz = System.Windows.Forms.TextRenderer.MeasureText("0", stringFont);
+                }
                 // This derives the maximum digit width from the rendered width of "0" in Segoe UI
                 // 8.5: the measured width divided by 7, converted to 1/256 units minus 18, and
                 // then rounded up by 0.2 to two decimals.
