@@ -232,7 +232,12 @@ namespace ProcessEngine.Tests
             }
             string lockFile = Path.Combine(Dir, "engine.lock");
             WaitFor(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, "the lock file");
-            Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+            string pid = File.ReadAllText(lockFile).Trim();
+            // mono-service catches TERM (bit 14 of SigCgt) only once OnStart has returned; a TERM
+            // before that ends the process without OnStop.
+            WaitFor(() => engine.HasExited || (Convert.ToUInt64(File.ReadAllLines("/proc/" + pid + "/status")
+                .First(line => line.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & (1UL << 14)) != 0, "the end of OnStart");
+            Process.Start("kill", pid).WaitForExit();
             if (!engine.WaitForExit(20000))
             {
                 engine.Kill();
