@@ -179,7 +179,7 @@ namespace PELTANIX.VUE.ProcessEngine
         /// Same output as the writer-and-builder overload, except that the qualifier and the value
         /// are concatenated before writing.
         /// </summary>
-        private void CreateHeader(DataTable InputTable, StreamWriter CsvBuilder)
+        private void CreateHeader(DataTable InputTable, StreamWriter CSVWriter)
         {
             try
             {
@@ -191,15 +191,15 @@ namespace PELTANIX.VUE.ProcessEngine
                     {
                         str = str.Replace(TextQualifiers.ToString(), TextQualifiers.ToString() + TextQualifiers.ToString());
 
-                        CsvBuilder.Write(TextQualifiers + str + TextQualifiers);
+                        CSVWriter.Write(TextQualifiers + str + TextQualifiers);
                     }
                     else
-                        CsvBuilder.Write(column.ColumnName);
+                        CSVWriter.Write(column.ColumnName);
 
-                    if (columnCount != InputTable.Columns.Count - 1) CsvBuilder.Write(TextDelimiter);
+                    if (columnCount != InputTable.Columns.Count - 1) CSVWriter.Write(TextDelimiter);
                     column = null;
                 }
-                CsvBuilder.Write(RowDelimiter);
+                CSVWriter.Write(RowDelimiter);
             }
             catch (Exception ex)
             {
@@ -212,7 +212,7 @@ namespace PELTANIX.VUE.ProcessEngine
         /// Unlike the other overload, this one never appends a trailing row break and does not
         /// replace carets.
         /// </summary>
-        private void CreateRows(DataTable InputTable, StreamWriter CsvBuilder)
+        private void CreateRows(DataTable InputTable, StreamWriter CSVWriter)
         {
             try
             {
@@ -227,15 +227,15 @@ namespace PELTANIX.VUE.ProcessEngine
                         {
                             str = str.Replace(TextQualifiers.ToString(), TextQualifiers.ToString() + TextQualifiers.ToString());
 
-                            CsvBuilder.Write(TextQualifiers.ToString() + str + TextQualifiers.ToString());
+                            CSVWriter.Write(TextQualifiers.ToString() + str + TextQualifiers.ToString());
                         }
                         else
-                            CsvBuilder.Write(str);
+                            CSVWriter.Write(str);
 
-                        if (columnCount != InputTable.Columns.Count - 1) CsvBuilder.Write(TextDelimiter);
+                        if (columnCount != InputTable.Columns.Count - 1) CSVWriter.Write(TextDelimiter);
                         column = null;
                     }
-                    if (rowCount != InputTable.Rows.Count - 1) CsvBuilder.Write(RowDelimiter);
+                    if (rowCount != InputTable.Rows.Count - 1) CSVWriter.Write(RowDelimiter);
                     row = null;
                 }
             }

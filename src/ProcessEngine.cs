@@ -480,13 +480,13 @@ namespace PELTANIX.VUE.ProcessEngine
                 // The IntegrationID tells apart integrations that share one service.
                 doc.LoadXml(@"<Root><Integration></Integration></Root>");
                 XmlNode root = doc.SelectNodes("Root/Integration")[0];
-                XmlNode type = doc.CreateNode(XmlNodeType.Element, "IntegrationID", null);//VTD614 - Multidentity fix
+                XmlNode integrationId = doc.CreateNode(XmlNodeType.Element, "IntegrationID", null);//VTD614 - Multidentity fix
 
-                type.InnerText = objProcessInt.IntegrationID.ToString();//VTD614 - Multidentity fix
+                integrationId.InnerText = objProcessInt.IntegrationID.ToString();//VTD614 - Multidentity fix
 
                 XmlNode expId = doc.CreateNode(XmlNodeType.Element, "UploadFileDetailID", null);
                 expId.InnerText = objProcessInt.UploadFileID.ToString();
-                root.AppendChild(type);
+                root.AppendChild(integrationId);
                 root.AppendChild(expId);
                 ExportFileInformation objexpFile = imService.ExportFileDetails(doc.OuterXml.ToString());
                 // The export helper gets this job's endpoint so it talks to the same service the
@@ -877,12 +877,12 @@ namespace PELTANIX.VUE.ProcessEngine
         /// This is updated for sigle service for all IM system
         /// </summary>
         /// <param name="description"></param>
-        public static void LogActivity(string description, string strEnpointURL = "")
+        public static void LogActivity(string description, string strKey = "")
         {
             try
             {
-                if (strEnpointURL == "")
-                    strEnpointURL = "DefaultEndpointURL";
+                if (strKey == "")
+                    strKey = "DefaultEndpointURL";
                 string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00");
                 string logFilename = string.Empty;
 
@@ -957,13 +957,13 @@ namespace PELTANIX.VUE.ProcessEngine
         {
             try
             {
-                string logFilename = "";
+                string detailLevelLogging = "";
 
                 if (HttpRuntime.Cache.Get("IM DetailLevelLogging") != null)
                 {
-                    logFilename = (string)HttpRuntime.Cache.Get("IM DetailLevelLogging");
+                    detailLevelLogging = (string)HttpRuntime.Cache.Get("IM DetailLevelLogging");
                 }
-                if (logFilename.ToUpper() == "DATABASE/APPLICATION" || logFilename.ToUpper() == "APPLICATION")
+                if (detailLevelLogging.ToUpper() == "DATABASE/APPLICATION" || detailLevelLogging.ToUpper() == "APPLICATION")
                 {
                     string todaysDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00");
                     string logFilePath = string.Empty;

@@ -1435,15 +1435,15 @@ namespace PELTANIX.VUE.ProcessEngine
             try
             {
                 string colstr = string.Empty;
-                string firstflag = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+                string letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 
-                int mylen = firstflag.Length;
+                int letterCount = letters.Length;
 
-                if (colIndex > mylen)
+                if (colIndex > letterCount)
                 {
-                    colstr = firstflag.Substring((colIndex - 1) / mylen - 1, 1);
+                    colstr = letters.Substring((colIndex - 1) / letterCount - 1, 1);
                 }
-                colstr += firstflag.Substring((colIndex - 1) % mylen, 1);
+                colstr += letters.Substring((colIndex - 1) % letterCount, 1);
 
                 return colstr;
             }
