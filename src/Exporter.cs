@@ -118,10 +118,10 @@ namespace PELTANIX.VUE.ProcessEngine
                     {
                         // Qualifier doubling happens before the value is wrapped. Delimiters and
                         // line breaks inside a value are protected only when a qualifier is set.
-                        val = val.Replace(TextQualifiers.ToString(), TextQualifiers.ToString() + TextQualifiers.ToString());
-                        CSVWriter.Write(TextQualifiers.ToString());
+                        val = val.Replace(TextQualifiers, TextQualifiers + TextQualifiers);
+                        CSVWriter.Write(TextQualifiers);
                         CSVWriter.Write(val);
-                        CSVWriter.Write(TextQualifiers.ToString());
+                        CSVWriter.Write(TextQualifiers);
                     }
                     else
                     {
@@ -138,7 +138,7 @@ namespace PELTANIX.VUE.ProcessEngine
             }
             // A missing key reads as null and appends nothing. The comparison ignores case, so
             // "yes" and "Yes" also match.
-            var _createRowDelimiter = Convert.ToString(ConfigurationManager.AppSettings["CreateRowDelimiter"]);
+            var _createRowDelimiter = ConfigurationManager.AppSettings["CreateRowDelimiter"];
             // Only "YES" appends a row break after the final row, making it terminated the way the
             // header is.
             if (_createRowDelimiter != null && _createRowDelimiter.ToUpper() == "YES" && iscolumnDataAvalible)
@@ -158,11 +158,11 @@ namespace PELTANIX.VUE.ProcessEngine
             for (int columnCount = 0; columnCount < InputTable.Columns.Count; columnCount++)
             {
                 DataColumn column = InputTable.Columns[columnCount];
-                string str = column.ColumnName.ToString();
+                string str = column.ColumnName;
                 if (!string.IsNullOrEmpty(TextQualifiers))
                 {
-                    str = str.Replace(TextQualifiers.ToString(),
-                       TextQualifiers.ToString() + TextQualifiers.ToString());
+                    str = str.Replace(TextQualifiers,
+                       TextQualifiers + TextQualifiers);
                     CSVWriter.Write(TextQualifiers);
                     CSVWriter.Write(str);
                     CSVWriter.Write(TextQualifiers);
@@ -186,10 +186,10 @@ namespace PELTANIX.VUE.ProcessEngine
                 for (int columnCount = 0; columnCount < InputTable.Columns.Count; columnCount++)
                 {
                     DataColumn column = InputTable.Columns[columnCount];
-                    string str = column.ColumnName.ToString();
+                    string str = column.ColumnName;
                     if (!string.IsNullOrEmpty(TextQualifiers))
                     {
-                        str = str.Replace(TextQualifiers.ToString(), TextQualifiers.ToString() + TextQualifiers.ToString());
+                        str = str.Replace(TextQualifiers, TextQualifiers + TextQualifiers);
 
                         CSVWriter.Write(TextQualifiers + str + TextQualifiers);
                     }
@@ -225,9 +225,9 @@ namespace PELTANIX.VUE.ProcessEngine
                         string str = row[column.ColumnName].ToString();
                         if (!string.IsNullOrEmpty(TextQualifiers))
                         {
-                            str = str.Replace(TextQualifiers.ToString(), TextQualifiers.ToString() + TextQualifiers.ToString());
+                            str = str.Replace(TextQualifiers, TextQualifiers + TextQualifiers);
 
-                            CSVWriter.Write(TextQualifiers.ToString() + str + TextQualifiers.ToString());
+                            CSVWriter.Write(TextQualifiers + str + TextQualifiers);
                         }
                         else
                             CSVWriter.Write(str);

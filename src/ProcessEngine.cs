@@ -139,7 +139,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // The log key is rebuilt from the position in the list, not from the real
                         // setting name. The first matching setting is always logged as
                         // "DefaultEndpointURL1".
-                        strKey = "DefaultEndpointURL" + (i + 1).ToString();
+                        strKey = "DefaultEndpointURL" + (i + 1);
                         LogActivity("Process_OnStart -> Process OnStart calls InitiateEngineProcess.", strKey);
                         InitiateEngineProcess(_lstEndpointURL[i], strKey);
                         GetInProcessJobDetails(_lstEndpointURL[i], strKey);
@@ -217,7 +217,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // any DetailLogging call. Until this runs, DetailLogging writes nothing.
                         GetSystem(strEnpointURL);
                         LogActivity("Retrieved Import Not Processed Integrations.", strKey);
-                        string strProcessMode = Convert.ToString(ConfigurationManager.AppSettings["ProcessMode"]);
+                        string strProcessMode = ConfigurationManager.AppSettings["ProcessMode"];
                         if (_NonProcessedIntegrations.ProcessFileList != null)
                         {
                             // The loop runs once per listed job, but each turn picks whichever job
@@ -236,7 +236,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                     // The previous status is passed on to ImportFile, so the
                                     // service knows what state the job was in before this engine
                                     // claimed it.
-                                    OldStatus = objProcessInt.Status.ToString();
+                                    OldStatus = objProcessInt.Status;
                                     objProcessInt.Status = ProcessStatus.InProcess.GetStringValue();
                                     // The job is saved as In Process before the worker starts. A
                                     // later tick or another engine then sees it as taken and does
@@ -279,7 +279,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                         LogActivity("Retrieved Export Not Processed Integrations.", strKey);
                         // Exports use their own mode setting, independent of the import mode.
-                        strProcessMode = Convert.ToString(ConfigurationManager.AppSettings["ExportProcessMode"]);
+                        strProcessMode = ConfigurationManager.AppSettings["ExportProcessMode"];
                         if (_NonProcessedExportIntegrations.ProcessFileList != null)
                         {
                             for (int i = 0; i < _NonProcessedExportIntegrations.ProcessFileList.Count; i++)
@@ -388,7 +388,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 imService = GetIMServiceProxy(objProcessInt.EndPointUrl);
                 // Read again here because the worker runs later, on another thread, than the pass
                 // that started it.
-                string strProcessMode = Convert.ToString(ConfigurationManager.AppSettings["ProcessMode"]);
+                string strProcessMode = ConfigurationManager.AppSettings["ProcessMode"];
                 if (objProcessInt.OldStatus != null)
                 {
                     imService.ImportFile(objProcessInt.UploadFileID, strProcessMode, objProcessInt.OldStatus);
@@ -488,7 +488,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 expId.InnerText = objProcessInt.UploadFileID.ToString();
                 root.AppendChild(integrationId);
                 root.AppendChild(expId);
-                ExportFileInformation objexpFile = imService.ExportFileDetails(doc.OuterXml.ToString());
+                ExportFileInformation objexpFile = imService.ExportFileDetails(doc.OuterXml);
                 // The export helper gets this job's endpoint so it talks to the same service the
                 // job came from.
                 objexpFile.EndPointUrl = objProcessInt.EndPointUrl; //VTD614 - Multidentity fix
@@ -514,9 +514,9 @@ namespace PELTANIX.VUE.ProcessEngine
 
                     if (strRes != null && strRes.Length > 1)
                     {
-                        objProcessInt.FileName = strRes[0].ToString().Trim();
-                        objProcessInt.Status = strRes[1].ToString();
-                        objProcessInt.ExceptionMessage = strRes.Length > 2 ? strRes[2].ToString() : string.Empty;
+                        objProcessInt.FileName = strRes[0].Trim();
+                        objProcessInt.Status = strRes[1];
+                        objProcessInt.ExceptionMessage = strRes.Length > 2 ? strRes[2] : string.Empty;
                     }
                     else
                     {
@@ -604,8 +604,8 @@ namespace PELTANIX.VUE.ProcessEngine
                     LogActivity("Warning : CompleteProcess :: objProcessInt is null", strKey);
                     return;
                 }
-                DetailLogging("ProcessEngine.cs - UploadFileDetailID:" + objProcessInt.UploadFileID + "- CompleteProcess. Input Data - UploadFileDetailID: " + objProcessInt.UploadFileID, objProcessInt.EndPointUrl.ToString());
-                if (objProcessInt.IntegrationType.ToString().ToUpper() == "E")
+                DetailLogging("ProcessEngine.cs - UploadFileDetailID:" + objProcessInt.UploadFileID + "- CompleteProcess. Input Data - UploadFileDetailID: " + objProcessInt.UploadFileID, objProcessInt.EndPointUrl);
+                if (objProcessInt.IntegrationType.ToUpper() == "E")
                 {
                     IIntegrationManagerService imService;
                     //VTD614 - Multidentity fix.
@@ -806,7 +806,7 @@ namespace PELTANIX.VUE.ProcessEngine
         {
             try
             {
-                string pRunnableTime = ConfigurationManager.AppSettings["ProcessRunTime"].ToString().Trim();
+                string pRunnableTime = ConfigurationManager.AppSettings["ProcessRunTime"].Trim();
                 string[] pRunTimes = pRunnableTime.Split('#');
                 for (int i = 0; i < pRunTimes.Length; i++)
                 {
@@ -864,7 +864,7 @@ namespace PELTANIX.VUE.ProcessEngine
             }
             catch (Exception ex)
             {
-                LogActivity("ERROR : CreateDynamicProxy " + ex.Message.ToString(), strKey);
+                LogActivity("ERROR : CreateDynamicProxy " + ex.Message, strKey);
                 LogActivity("ERROR : CreateDynamicProxy " + ex.InnerException, strKey);
                 // Rethrown so the caller's catch records the failure against the job or pass.
                 throw ex;
@@ -1126,7 +1126,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 {
                     for (int i = 0; i < _lstEndpointURL.Count; i++)
                     {
-                        strKey = "DefaultEndpointURL" + (i + 1).ToString();
+                        strKey = "DefaultEndpointURL" + (i + 1);
                         LogActivity("Process_OnStart -> ProcessTimer Calls InitiateEngineProcess.", strKey);
                         InitiateEngineProcess(_lstEndpointURL[i], strKey);
                         GetInProcessJobDetails(_lstEndpointURL[i], strKey);
@@ -1162,7 +1162,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 cmd.Connection = conn;
                 // A timeout of 0 lets the procedure run without a time limit.
                 cmd.CommandTimeout = 0;
-                cmd.Parameters.AddWithValue("@aUploadFileDetailID", Convert.ToInt32(uploadFileDetailID));
+                cmd.Parameters.AddWithValue("@aUploadFileDetailID", uploadFileDetailID);
                 cmd.Parameters.AddWithValue("@aExceptionMessage", exceptionMessage);
                 conn.Open();
                 cmd.ExecuteNonQuery();

@@ -133,16 +133,16 @@ namespace PELTANIX.VUE.ProcessEngine
                 string headerInFirstRow = fileInfo.HeaderInFirstRow;
                 string textQualifiers = fileInfo.TextQualifier;
                 DataTable dtExportData = dsExportData.Tables[0];
-                string exportFileName = fileInfo.ExpIntegrationName.ToString().Trim();
+                string exportFileName = fileInfo.ExpIntegrationName.Trim();
                 // The control file name is built from the integration name, the
                 // ControlFileNameAppender setting, a timestamp to ten-thousandths of a second and
                 // the file type. For example "Orders" + "CTL" + 202401021530451234 + "csv" gives
                 // "Orders_CTL_202401021530451234.csv". A missing setting throws here and ends in
                 // FAILURE.
-                string exportControlFileName = fileInfo.ExpIntegrationName.ToString().Trim()
-                                    + "_" + System.Configuration.ConfigurationManager.AppSettings["ControlFileNameAppender"].ToString().Trim()
+                string exportControlFileName = fileInfo.ExpIntegrationName.Trim()
+                                    + "_" + System.Configuration.ConfigurationManager.AppSettings["ControlFileNameAppender"].Trim()
                                     + "_" + System.DateTime.Now.ToString("yyyyMMddHHmmssffff")
-                                    + "." + fileType.ToString();
+                                    + "." + fileType;
                 string fileName = string.Empty;
 
                 // This is the path reported back in result[0]. It is replaced below when the main
@@ -155,7 +155,7 @@ namespace PELTANIX.VUE.ProcessEngine
                 {
                     // Only the literal string "True" enables the header row. Any other casing or
                     // value writes no header.
-                    GenerateExcel(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, (headerInFirstRow == "True" ? true : false));
+                    GenerateExcel(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, headerInFirstRow == "True");
                     status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
 
                     if (fileInfo.IncludeSummaryInformation == "True")
@@ -165,7 +165,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // for it.
                         if (dsExportData.Tables.Count > 2 && dsExportData.Tables[2].Rows.Count > 0)
                         {
-                            GenerateExcel(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, (headerInFirstRow == "True" ? true : false));
+                            GenerateExcel(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True");
                         }
                     }
                 }
@@ -174,7 +174,7 @@ namespace PELTANIX.VUE.ProcessEngine
                     // The split details are passed by position: [0] enable flag, [1] column name,
                     // [2] order. WriteOpenXml reads them in this order.
                     object[] dataSplitDetails = new object[] { fileInfo.IsDataSplitEnabled, fileInfo.DataSplitColumn, fileInfo.DataSplitOrder };
-                    WriteOpenXml(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, headerInFirstRow == "True" ? true : false, dataSplitDetails);
+                    WriteOpenXml(dsExportData.Tables[0], filePath + Path.DirectorySeparatorChar + exportFileName, headerInFirstRow == "True", dataSplitDetails);
                     status = StringEnum.GetStringValue(ProcessEngine.ProcessStatus.Completed).ToUpper();
 
                     if (fileInfo.IncludeSummaryInformation == "True")
@@ -183,7 +183,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         {
                             // The summary workbook gets the same split details as the data
                             // workbook when table 2 has the split column, and no split otherwise.
-                            WriteOpenXml(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True" ? true : false,
+                            WriteOpenXml(dsExportData.Tables[2], filePath + Path.DirectorySeparatorChar + exportControlFileName, headerInFirstRow == "True",
                                 dsExportData.Tables[2].Columns.Contains(fileInfo.DataSplitColumn) ? dataSplitDetails : new object[] { false, fileInfo.DataSplitColumn, fileInfo.DataSplitOrder });
                         }
                     }
@@ -206,9 +206,9 @@ namespace PELTANIX.VUE.ProcessEngine
                 else
                 {
                     //Reset Delimiter if it is as per config values
-                    if (rowDelimiter.ToLower() == con_RowDelimeter_Comma_Type.ToString().ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.Comma); }
+                    if (rowDelimiter.ToLower() == con_RowDelimeter_Comma_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.Comma); }
                     else if (rowDelimiter.ToLower() == con_RowDelimeter_SemiColon_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.Semicolon); }
-                    else if (rowDelimiter.ToLower() == con_RowDelimeter_Tab_Type.ToString().ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.Tab); }
+                    else if (rowDelimiter.ToLower() == con_RowDelimeter_Tab_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.Tab); }
                     else if (rowDelimiter.ToLower() == con_RowDelimeter_CRLF_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.CRLF); }
                     else if (rowDelimiter.ToLower() == con_RowDelimeter_CR_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.CR); }
                     else if (rowDelimiter.ToLower() == con_RowDelimeter_LF_Type.ToLower()) { rowDelimiter = StringEnum.GetStringValue(enumRowDelimeter.LF); }
@@ -236,7 +236,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         //Get File Information
                         exporter.TextQualifiers = textQualifiers;
                         exporter.TextDelimiter = columnDelimiter;
-                        exporter.HasColumnHeaders = (headerInFirstRow == "True" ? true : false);
+                        exporter.HasColumnHeaders = headerInFirstRow == "True";
                         exporter.RowDelimiter = rowDelimiter;
                     }
                     else if (fileFormat.ToLower() == con_FileFormat_FixedWidth)
@@ -247,7 +247,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         // Fixed-width output uses no column delimiter. Field widths are left to
                         // the exporter.
                         exporter.TextDelimiter = "";
-                        exporter.HasColumnHeaders = (headerInFirstRow == "True" ? true : false);
+                        exporter.HasColumnHeaders = headerInFirstRow == "True";
                         exporter.RowDelimiter = rowDelimiter;
                     }
 
@@ -394,7 +394,7 @@ namespace PELTANIX.VUE.ProcessEngine
             catch (Exception ex)
             {
 
-                ProcessEngine.LogActivity("Erro : CreateDynamicProxy " + ex.Message.ToString(), "");
+                ProcessEngine.LogActivity("Erro : CreateDynamicProxy " + ex.Message, "");
                 ProcessEngine.LogActivity("Erro : CreateDynamicProxy " + ex.InnerException, "");
                 throw ex;
 
@@ -414,10 +414,10 @@ namespace PELTANIX.VUE.ProcessEngine
                 // fetches the key.
                 ProcessEngine.DetailLogging("ProcessEngine.cs - UploadFileDetailID:" + exportFileInformation.UploadFileDetailID
                     + "- ExportToFTP. Input Data - UploadFileDetailID: " + exportFileInformation.UploadFileDetailID + "",
-                    exportFileInformation.EndPointUrl.ToString());
+                    exportFileInformation.EndPointUrl);
 
                 //Decryption
-                IMContracts.IIntegrationManagerService integrationService = GetIMServiceProxy(exportFileInformation.EndPointUrl.ToString());
+                IMContracts.IIntegrationManagerService integrationService = GetIMServiceProxy(exportFileInformation.EndPointUrl);
 
                 // The FTP password is stored encrypted. The key comes from the Integration Manager
                 // service, so that service must be reachable before any upload.
@@ -595,7 +595,7 @@ namespace PELTANIX.VUE.ProcessEngine
             {
                 string strPath = string.Empty;
 
-                Assembly assem = Assembly.LoadFile(Directory.GetCurrentDirectory().ToString() + "\\Microsoft.Office.Interop.Excel.dll");
+                Assembly assem = Assembly.LoadFile(Directory.GetCurrentDirectory() + "\\Microsoft.Office.Interop.Excel.dll");
 
                 Type tApplication = assem.GetType("Microsoft.Office.Interop.Excel.ApplicationClass");
                 Type tWorkbooks = assem.GetType("Microsoft.Office.Interop.Excel.WorkbookClass");
@@ -635,7 +635,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         if (iRowNo == 2 & hasHeader)
                         {
                             objActiveSheet.GetType()
-                                        .InvokeMember("Cells", BindingFlags.SetProperty, null, objActiveSheet, new object[] { 1, i, dt.Columns[i - 1].ColumnName.ToString() });
+                                        .InvokeMember("Cells", BindingFlags.SetProperty, null, objActiveSheet, new object[] { 1, i, dt.Columns[i - 1].ColumnName });
                         }
 
                         objActiveSheet.GetType()
@@ -691,7 +691,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
             try
             {
-                ProcessEngine.DetailLogging("ProcessEngine.cs - GenerateExcel. Input Data - strFileName:" + strFileName + " ,hasHeader:" + hasHeader.ToString() + "", "");
+                ProcessEngine.DetailLogging("ProcessEngine.cs - GenerateExcel. Input Data - strFileName:" + strFileName + " ,hasHeader:" + hasHeader + "", "");
                 if (dst != null)
                 {
                     // An empty table gets one blank row so the workbook still has a data sheet.
@@ -752,7 +752,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                         // Every column is created as String and every value is
                                         // inserted as ToString(), so numbers and dates arrive as
                                         // text.
-                                        sInsertColums = sInsertColums + "[" + column.ColumnName.ToString() + "] String" + " ,";
+                                        sInsertColums = sInsertColums + "[" + column.ColumnName + "] String" + " ,";
                                     }
                                 }
                                 else
@@ -920,8 +920,8 @@ namespace PELTANIX.VUE.ProcessEngine
                             }
                             else
                             {
-                                if (ConfigurationManager.AppSettings["ExcelSizeLimit"] != null && !string.IsNullOrEmpty(ConfigurationManager.AppSettings["ExcelSizeLimit"].ToString()))
-                                    iMaxExcelSize = Convert.ToInt32(ConfigurationManager.AppSettings["ExcelSizeLimit"].ToString());
+                                if (ConfigurationManager.AppSettings["ExcelSizeLimit"] != null && !string.IsNullOrEmpty(ConfigurationManager.AppSettings["ExcelSizeLimit"]))
+                                    iMaxExcelSize = Convert.ToInt32(ConfigurationManager.AppSettings["ExcelSizeLimit"]);
                                 else
                                     iMaxExcelSize = 1048575;
 
@@ -956,7 +956,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                             for (int col = 0; col < dataTable.Columns.Count; col++)
                             {
-                                datafileheader[0, col] = dataTable.Columns[col].ColumnName.ToString().Trim();
+                                datafileheader[0, col] = dataTable.Columns[col].ColumnName.Trim();
                             }
 
                             // The header range spans row 1 up to the last column. For 3 columns
@@ -965,7 +965,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                             for (int iCol = 0; iCol < dataTable.Columns.Count; iCol++)
                             {
-                                string columnDataType = dataTable.Columns[iCol].DataType.Name.ToString();
+                                string columnDataType = dataTable.Columns[iCol].DataType.Name;
 
                                 string dataFormat = "";
 
@@ -1031,7 +1031,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                 // DataSheet2 and so on, in page order.
                                 objApp_Worksheet_Late = objSheets_Late.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, objSheets_Late, rngSetValues);
                                 rngSetValues = new object[1];
-                                rngSetValues[0] = "DataSheet" + (i + 1).ToString();
+                                rngSetValues[0] = "DataSheet" + (i + 1);
                                 xRetVal = objApp_Worksheet_Late.GetType().InvokeMember("Name", BindingFlags.SetProperty, null, objApp_Worksheet_Late, rngSetValues);
                                 xRetVal = objApp_Worksheet_Late.GetType().InvokeMember("Activate", BindingFlags.InvokeMethod, null, objApp_Worksheet_Late, null);
 
@@ -1120,7 +1120,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                                 for (int col = 0; col < dataTable.Columns.Count; col++)
                                 {
-                                    colHeader = dataTable.Columns[col].ColumnName.ToString().Trim();
+                                    colHeader = dataTable.Columns[col].ColumnName.Trim();
                                     icellCount = 0;
                                     for (int row = irowCount; row < iRecordCount; row++)
                                     {
@@ -1215,7 +1215,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                 rngSetValues = new object[1];
                                 // This applies row height from row 2 to the last row written on
                                 // this sheet.
-                                rngSetValues[0] = "2:" + (icellCount + 1).ToString();
+                                rngSetValues[0] = "2:" + (icellCount + 1);
                                 objXlsOutput_Worksheet_Rows_Late = objApp_Worksheet_Late.GetType().InvokeMember("Rows", BindingFlags.GetProperty, null, objApp_Worksheet_Late, rngSetValues);
                                 rngSetValues = new object[1];
                                 rngSetValues[0] = 17.25;
@@ -1492,7 +1492,7 @@ namespace PELTANIX.VUE.ProcessEngine
         {
             try
             {
-                ProcessEngine.DetailLogging("ProcessEngine.cs - WriteOpenXml. Input Data - strFileName:" + strFileName + " ,hasHeader:" + hasHeader.ToString() + "",
+                ProcessEngine.DetailLogging("ProcessEngine.cs - WriteOpenXml. Input Data - strFileName:" + strFileName + " ,hasHeader:" + hasHeader + "",
                         "");
                 // We can't create the Excel document with zero rows - So we insert a blank row.
                 if (dtData != null)
@@ -1584,7 +1584,7 @@ namespace PELTANIX.VUE.ProcessEngine
 
                     //Add Freeze pan first row sheet
                     SheetView sheetView = new SheetView();
-                    sheetView.WorkbookViewId = (UInt32)0U;
+                    sheetView.WorkbookViewId = 0U;
                     sheetView.AppendChild(pane);
 
                     //Add Sheet to Worksheet
@@ -1592,7 +1592,7 @@ namespace PELTANIX.VUE.ProcessEngine
                     worksheet.SheetViews.Append(sheetView);
                     // Create a Sheet and add our Template Part to it. The template is used later on
                     // to create the data sheets.
-                    Sheet sheet = new Sheet() { Name = "DataSheet" + worksheetNumber.ToString(), SheetId = (UInt32)worksheetNumber, Id = templateSheetPartId };
+                    Sheet sheet = new Sheet() { Name = "DataSheet" + worksheetNumber, SheetId = worksheetNumber, Id = templateSheetPartId };
                     worksheetNumber++;
 
                     // Now create the start of this Worksheet Part so that we can Append
@@ -1743,14 +1743,14 @@ namespace PELTANIX.VUE.ProcessEngine
                                         }
                                     }
                                     else
-                                        sheetName = "DataSheet" + worksheetNumber.ToString();
+                                        sheetName = "DataSheet" + worksheetNumber;
 
                                     // Dictionary.Add throws if two groups produce the same sheet
                                     // name, for example two values sharing their first 27
                                     // characters.
                                     sheetGrpNameIdList.Add(sheetName, relationshipId);
 
-                                    Sheet sheet = new Sheet() { Name = sheetName, SheetId = (UInt32)worksheetNumber, Id = relationshipId };
+                                    Sheet sheet = new Sheet() { Name = sheetName, SheetId = worksheetNumber, Id = relationshipId };
                                     workbookPart.Workbook.Sheets.AppendChild(sheet);
                                     worksheetNumber++;
 
@@ -1854,7 +1854,7 @@ namespace PELTANIX.VUE.ProcessEngine
                                             for (int i = 0; i < sortedDataTable.Columns.Count; i++)
                                             {
                                                 Cell newCell = new Cell();
-                                                newCell.StyleIndex = (UInt32)5;
+                                                newCell.StyleIndex = 5;
 
                                                 if (hasHeader)
                                                     newCell.CellReference = excelColumnNames[i] + (iRowCount + 2);
@@ -2033,9 +2033,9 @@ namespace PELTANIX.VUE.ProcessEngine
                 // This derives the maximum digit width from the rendered width of "0" in Segoe UI
                 // 8.5: the measured width divided by 7, converted to 1/256 units minus 18, and
                 // then rounded up by 0.2 to two decimals.
-                double digitSize = ((double)sz.Width / (double)7);
+                double digitSize = (double)sz.Width / 7;
                 digitSize = ((digitSize * 256) - 18) / 256;
-                digitSize = (Double)(decimal.Round((decimal)(digitSize) + (decimal)0.2, 2));
+                digitSize = (double)decimal.Round((decimal)digitSize + 0.2m, 2);
 
                 // Re-open the Excel Workbook
                 using (SpreadsheetDocument document = SpreadsheetDocument.Open(strFileName, true))
@@ -2069,7 +2069,7 @@ namespace PELTANIX.VUE.ProcessEngine
                             }
                             // Sheets are found by the same name rule used when they were created
                             // (empty becomes "DataSheet1", long names cut to 27 + "...").
-                            worksheetPart = workbookPart.GetPartById(sheetGrpNameIdList[tabName].ToString()) as WorksheetPart;
+                            worksheetPart = workbookPart.GetPartById(sheetGrpNameIdList[tabName]) as WorksheetPart;
                         }
                         else
                         {
@@ -2110,7 +2110,7 @@ namespace PELTANIX.VUE.ProcessEngine
                             // digitSize 7 gives trunc(((70+9)/7)*256)/256 = trunc(2889.14)/256 ≈
                             // 11.285.
                             maxWidth = Math.Truncate(((((double)sheetWidthArr[arCnt] * digitSize) + 5 + 4) / digitSize) * 256) / 256;
-                            excelCols.Append(new Column() { Min = (UInt32)(arCnt + 1), Max = (UInt32)(arCnt + 1), BestFit = true, CustomWidth = true, Width = (Double)maxWidth });
+                            excelCols.Append(new Column() { Min = (UInt32)(arCnt + 1), Max = (UInt32)(arCnt + 1), BestFit = true, CustomWidth = true, Width = maxWidth });
                         }
 
                         // Declare and obtain data and metadata from requried parts in source document.
@@ -2121,7 +2121,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         {
                             if (reader.ElementType == typeof(Row))
                             {
-                                writer.WriteElement((Row)reader.LoadCurrentElement());
+                                writer.WriteElement(reader.LoadCurrentElement());
                             }
                             else if (reader.ElementType == typeof(SheetData))
                             {
