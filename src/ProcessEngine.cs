@@ -833,10 +833,7 @@ namespace PELTANIX.VUE.ProcessEngine
         /// <param name="EndpointURL"></param>
         public IIntegrationManagerService GetIMServiceProxy(string EndpointURL)
         {
-            IIntegrationManagerService imService;
-            imService = CreateDynamicProxy<IIntegrationManagerService>("PELTANIX.VUE.IntegrationManager.Service.Contracts.IIntegrationManagerService", EndpointURL, "IntegrationManagerService.svc", true) as IIntegrationManagerService;
-            return imService;
-
+            return CreateDynamicProxy<IIntegrationManagerService>("PELTANIX.VUE.IntegrationManager.Service.Contracts.IIntegrationManagerService", EndpointURL, "IntegrationManagerService.svc", true) as IIntegrationManagerService;
         }
 
         /// <summary>
@@ -930,13 +927,11 @@ namespace PELTANIX.VUE.ProcessEngine
         {
             try
             {
-                string FilteredData = "";
                 IIntegrationManagerService imService;
                 imService = GetIMServiceProxy(strEnpointURL);
                 if (null == HttpRuntime.Cache.Get("IM DetailLevelLogging"))
                 {
-                    FilteredData = imService.GetFiteredSystemData("IM DetailLevelLogging");
-                    HttpRuntime.Cache.Insert("IM DetailLevelLogging", FilteredData);
+                    HttpRuntime.Cache.Insert("IM DetailLevelLogging", imService.GetFiteredSystemData("IM DetailLevelLogging"));
                 }
                 if (null == HttpRuntime.Cache.Get("IsMSExcelInstalled"))
                 {

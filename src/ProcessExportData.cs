@@ -509,7 +509,6 @@ namespace PELTANIX.VUE.ProcessEngine
                     {
                         client.Connect();
 
-                        char[] PathSplitChar = new char[] { '/' };
                         // The remote folder is changed only when it is set. Otherwise the file
                         // lands in the SFTP login directory.
                         if (!string.IsNullOrEmpty(exportFileInformation.FtpRemoteFolder))
@@ -593,8 +592,6 @@ namespace PELTANIX.VUE.ProcessEngine
 
             try
             {
-                string strPath = string.Empty;
-
                 Assembly assem = Assembly.LoadFile(Directory.GetCurrentDirectory() + "\\Microsoft.Office.Interop.Excel.dll");
 
                 Type tApplication = assem.GetType("Microsoft.Office.Interop.Excel.ApplicationClass");
@@ -880,20 +877,8 @@ namespace PELTANIX.VUE.ProcessEngine
 
                     try
                     {
-
-                        DataTable dataTable = dst;
-
-                        // Select() with no filter returns all rows in table order.
-                        DataRow[] dataRows = dataTable.Select();
-
-                        List<DataRow> dataRowsList = null;
-
-                        if (dataRows != null && dataRows.Length > 0)
-                            dataRowsList = new List<DataRow>(dataRows);
-
                         if (dst != null && dst.Rows != null && dst.Rows.Count > 0)
                         {
-                            DateTime datTempTime = DateTime.Now;
                             string env_TEMP = Environment.GetEnvironmentVariable("TEMP");
                             // The temp folder is read from TEMP, then TMP, then the application
                             // folder. An unset variable returns null and Length then throws.
@@ -952,20 +937,20 @@ namespace PELTANIX.VUE.ProcessEngine
                             }
 
                             // Create Header Colunn datatype
-                            datafileheader = new object[1, dataTable.Columns.Count];
+                            datafileheader = new object[1, dst.Columns.Count];
 
-                            for (int col = 0; col < dataTable.Columns.Count; col++)
+                            for (int col = 0; col < dst.Columns.Count; col++)
                             {
-                                datafileheader[0, col] = dataTable.Columns[col].ColumnName.Trim();
+                                datafileheader[0, col] = dst.Columns[col].ColumnName.Trim();
                             }
 
                             // The header range spans row 1 up to the last column. For 3 columns
                             // this gives "A1:C1".
-                            sHeaderDataTypes = string.Format("A1:{0}{1}", CalculateColumnLetter(dataTable.Columns.Count), 1);
+                            sHeaderDataTypes = string.Format("A1:{0}{1}", CalculateColumnLetter(dst.Columns.Count), 1);
 
-                            for (int iCol = 0; iCol < dataTable.Columns.Count; iCol++)
+                            for (int iCol = 0; iCol < dst.Columns.Count; iCol++)
                             {
-                                string columnDataType = dataTable.Columns[iCol].DataType.Name;
+                                string columnDataType = dst.Columns[iCol].DataType.Name;
 
                                 string dataFormat = "";
 
@@ -1114,13 +1099,13 @@ namespace PELTANIX.VUE.ProcessEngine
                                 iRecordCount = (dst.Rows.Count - iRecordCount) >= iMaxExcelSize ? iMaxExcelSize * (i + 1) : iRecordCount + dst.Rows.Count % iMaxExcelSize;
 
                                 // Create buffer
-                                buffer = new object[iRecordCount, dataTable.Columns.Count];
+                                buffer = new object[iRecordCount, dst.Columns.Count];
                                 int icellCount = 0;
                                 string colHeader = string.Empty;
 
-                                for (int col = 0; col < dataTable.Columns.Count; col++)
+                                for (int col = 0; col < dst.Columns.Count; col++)
                                 {
-                                    colHeader = dataTable.Columns[col].ColumnName.Trim();
+                                    colHeader = dst.Columns[col].ColumnName.Trim();
                                     icellCount = 0;
                                     for (int row = irowCount; row < iRecordCount; row++)
                                     {
@@ -1134,9 +1119,9 @@ namespace PELTANIX.VUE.ProcessEngine
                                 // The target range matches the rows copied. With a header, 3
                                 // columns and 10 rows, this gives "A2:C11".
                                 if (hasHeader)
-                                    sSheetRange = string.Format("A2:{0}{1}", CalculateColumnLetter(dataTable.Columns.Count), (icellCount + 1));
+                                    sSheetRange = string.Format("A2:{0}{1}", CalculateColumnLetter(dst.Columns.Count), (icellCount + 1));
                                 else
-                                    sSheetRange = string.Format("A1:{0}{1}", CalculateColumnLetter(dataTable.Columns.Count), (icellCount));
+                                    sSheetRange = string.Format("A1:{0}{1}", CalculateColumnLetter(dst.Columns.Count), (icellCount));
                                 rngSetValues = new object[2];
                                 rngSetValues[0] = sSheetRange;
                                 rngSetValues[1] = Missing.Value;
@@ -1150,12 +1135,12 @@ namespace PELTANIX.VUE.ProcessEngine
                                 irowCount = (i + 1) * iMaxExcelSize;
 
                                 //Calculte Cell Range
-                                sWorksheetLbl = string.Format("A1:{0}{1}", CalculateColumnLetter(dataTable.Columns.Count), (icellCount + 1));
+                                sWorksheetLbl = string.Format("A1:{0}{1}", CalculateColumnLetter(dst.Columns.Count), (icellCount + 1));
                                 //Set Header alignment, font, size
                                 if (hasHeader)
                                 {
                                     rngSetValues = new object[2];
-                                    rngSetValues[0] = "A1:" + CalculateColumnLetter(dataTable.Columns.Count) + 1;
+                                    rngSetValues[0] = "A1:" + CalculateColumnLetter(dst.Columns.Count) + 1;
                                     rngSetValues[1] = Missing.Value;
                                     objXlsOutput_Worksheet_Range_Late = objApp_Worksheet_Late.GetType().InvokeMember("Range", BindingFlags.GetProperty, null, objApp_Worksheet_Late, rngSetValues);
                                     xRetVal = objApp_Worksheet_Late.GetType().InvokeMember("Select", BindingFlags.GetProperty, null, objXlsOutput_Worksheet_Range_Late, null);
@@ -1355,10 +1340,7 @@ namespace PELTANIX.VUE.ProcessEngine
                         ProcessEngine.LogActivity("ERROR :GenerateExcel: " + ex.Message, "");
                         if (objApp != null)
                         {
-                            object[] objParam9;
-                            objParam9 = new object[1];
-                            objParam9[0] = false;
-                            objApp.GetType().InvokeMember("DisplayAlerts", BindingFlags.SetProperty, null, objApp, objParam9);
+                            objApp.GetType().InvokeMember("DisplayAlerts", BindingFlags.SetProperty, null, objApp, new object[] { false });
                             objApp.GetType().InvokeMember("Quit", BindingFlags.InvokeMethod, null, objApp, null);
                         }
                         throw;
